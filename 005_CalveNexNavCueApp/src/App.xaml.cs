@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CalveNex.NavCue.App;
+
+public partial class App : Application
+{
+}
