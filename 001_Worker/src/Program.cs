@@ -29,7 +29,7 @@ internal class Program
         {
             while (Fsuipc7WorkerProtocol.Receive(input) is { } operation)
             {
-                var result = WorkerResult.Success;
+                var result = WorkerResult.Ok;
                 var payload = Array.Empty<byte>();
                 try
                 {
@@ -65,7 +65,7 @@ internal class Program
                 Fsuipc7WorkerProtocol.Reply(output, operation, result, payload);
                 // Close always ends the process, and the exit code reflects whether closing
                 // succeeded.
-                if (operation == WorkerOperation.Close) return result == WorkerResult.Success ? 0 : 1;
+                if (operation == WorkerOperation.Close) return result == WorkerResult.Ok ? 0 : 1;
             }
             // End of input without a Close still exits with 0.
             return 0;

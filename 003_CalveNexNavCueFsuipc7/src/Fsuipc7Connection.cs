@@ -21,7 +21,7 @@ internal readonly record struct Fsuipc7Candidate(
 
 internal static class Fsuipc7Decoder
 {
-    internal static IReadOnlyList<(ushort Offset, int Bytes)> Offsets { get; } = Array.AsReadOnly<(ushort Offset, int Bytes)>([
+    internal static IReadOnlyList<(ushort Offset, int Width)> Offsets { get; } = Array.AsReadOnly<(ushort Offset, int Width)>([
         (Latitude,8), (Longitude,8), (Altitude,8), (Heading,4), (GroundSpeed,4),
         (MagneticTrack,8), (MagneticVariation,8), (SimulatorVersion,1), (Pause,2),
         (Slew,2), (SimulationRate,2)

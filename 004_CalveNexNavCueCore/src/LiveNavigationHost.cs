@@ -605,12 +605,12 @@ public sealed class LiveNavigationHost : IAsyncDisposable {
     private LiveNavigationHostState Capture() {
         var passage = _replacementPublication ?? _session.State;
         // Precedence: ReplacementRequired, then Faulted; source-driven hosts otherwise report
-        // Operational, and synthetic hosts report eligibility.
+        // CompatibilityInhibited, and synthetic hosts report eligibility.
         var gate = _fault?.Kind == LiveNavigationHostDiagnosticKind.ReplacementRequired ?
             LiveNavigationHostGate.ReplacementRequired :
             _fault is not null ? LiveNavigationHostGate.Faulted :
-            _source is not null ? LiveNavigationHostGate.Operational :
-            passage.Eligible ? LiveNavigationHostGate.Eligible : LiveNavigationHostGate.Suppressed;
+            _source is not null ? LiveNavigationHostGate.CompatibilityInhibited :
+            passage.Eligible ? LiveNavigationHostGate.SyntheticReady : LiveNavigationHostGate.Inhibited;
         return new(passage, gate, _fault);
     }
     private Batch Publish(Batch batch) {

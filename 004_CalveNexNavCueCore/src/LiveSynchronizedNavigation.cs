@@ -6,15 +6,6 @@ public interface ISimulatorTelemetrySource
     event Action<SimulatorReadState> StateChanged;
 }
 
-public enum SimulatorReadPhase
-{
-    Disconnected,
-    Connecting,
-    ConnectedAwaitingSample,
-    ConnectedFresh,
-    ConnectedStale
-}
-
 public enum SimulatorDisconnectReason
 {
     None,
@@ -38,7 +29,8 @@ internal enum SyntheticAdmissionDisposition
     Certified,
     Held,
     Obsolete,
-    Faulted
+    Faulted,
+    Rejected
 }
 
 internal enum SyntheticRecordKind

@@ -149,7 +149,7 @@ public static class PassageCoordinator
 
         // On the last leg, with legs.Count 3 and active index 2, the action is Complete and the
         // leg index stays 2. Otherwise index 1 advances to 2.
-        var action = lastLeg ? PassageAction.Complete : PassageAction.AdvanceLeg;
+        var action = lastLeg ? PassageAction.Complete : PassageAction.Advance;
         // Commit identity omits epochs and sequence, so retries for the same binding, activation
         // and action share one identity. Evidence identity carries the exact observation behind
         // the request.

@@ -29,14 +29,14 @@ public sealed class PassageSession : IDisposable
 			activeLegIndex,
 			activation,
 			authorityRevision,
-			IsTerminal: false,
-			Observation: null,
-			MetadataAndDeliveryTrustworthy: false,
-			CurrentGuidance: null,
-			DetectorState: _detector.CreateState(activeLegIndex, selectionEpoch),
-			Coordination: new PassageCoordinationState(PassageDisposition.Inhibited, null, null, null),
-			Receipts: null,
-			Eligibility: null);
+			terminal: false,
+			observation: null,
+			trustworthy: false,
+			guidance: null,
+			detectorState: _detector.CreateState(activeLegIndex, selectionEpoch),
+			coordination: new PassageCoordinationState(PassageDisposition.Inhibited, null, null, null),
+			receipts: null,
+			eligibility: null);
 		_runs.Add(binding.SessionRunIdentity);
 	}
 

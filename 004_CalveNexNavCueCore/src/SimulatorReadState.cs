@@ -13,16 +13,6 @@ public enum SimulatorReadPhase
 	ConnectedStale
 }
 
-/// <summary>Machine-readable, allowlisted causes for an explicit disconnected state.</summary>
-public enum SimulatorDisconnectReason
-{
-	None,
-	NotConfigured,
-	ConnectionFailed,
-	ConnectionLost,
-	ShutdownRequested
-}
-
 /// <summary>
 /// Total observable-state model. A complete <see cref="SimulatorSnapshot"/> exists only in
 /// <see cref="SimulatorReadPhase.ConnectedFresh"/> or <see cref="SimulatorReadPhase.ConnectedStale"/>,

@@ -227,9 +227,9 @@ internal sealed class OrderedTelemetryBoundary
                 null);
             delivery = new SyntheticDelivery(this, _active, record);
             _sequence = sequence;
-            // A disconnected or unavailable reading drops the current context. Any later publish
+            // A disconnected reading drops the current context. Any later publish
             // or rejection using that context then fails RequireContext until BeginContext runs.
-            if (status.Telemetry.Phase is SimulatorReadPhase.Disconnected or SimulatorReadPhase.Unavailable)
+            if (status.Telemetry.Phase is SimulatorReadPhase.Disconnected)
                 _context = null;
             InstallUnderGate(record, delivery);
         }
@@ -265,7 +265,7 @@ internal sealed class OrderedTelemetryBoundary
                 SyntheticTupleProof.Unverified,
                 null);
             delivery = new SyntheticDelivery(this, _active, record);
-            if (status.Telemetry.Phase is SimulatorReadPhase.Disconnected or SimulatorReadPhase.Unavailable)
+            if (status.Telemetry.Phase is SimulatorReadPhase.Disconnected)
                 _context = null;
             InstallUnderGate(record, delivery);
         }
@@ -466,8 +466,8 @@ internal sealed class OrderedTelemetryBoundary
 
     internal void ValidateActivationUnderGate(
         SyntheticSubscription registration,
-        SyntheticSubscription? expectedPrevious,
-        bool requireRepair)
+        SyntheticSubscription? expectedPrevious = null,
+        bool requireRepair = false)
     {
         AssertGate();
         // Cutover requires that this registration is still the dormant one and that the active
@@ -483,7 +483,7 @@ internal sealed class OrderedTelemetryBoundary
 
     internal void ActivatePreparedUnderGate(
         SyntheticSubscription registration,
-        SyntheticSubscription? expectedPrevious)
+        SyntheticSubscription? expectedPrevious = null)
     {
         AssertGate();
         if (expectedPrevious is not null)

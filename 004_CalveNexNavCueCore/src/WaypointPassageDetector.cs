@@ -100,7 +100,7 @@ public sealed class WaypointPassageState
 /// </summary>
 public sealed record PassageEvaluation(
     WaypointPassageState State,
-    WaypointPassageProposal? NewProposal);
+    WaypointPassageProposal? NewProposal = null);
 
 internal sealed record PassageEvidenceSample(
     PassageObservation Observation,

@@ -272,7 +272,7 @@ public sealed class LiveNavigationController : IAsyncDisposable
                         }
                         var authority = host.State;
                         if (!MatchesAuthority(authority, plan, binding)
-                            || authority.Gate is LiveNavigationHostGate.Replaced or LiveNavigationHostGate.Faulted)
+                            || authority.Gate is LiveNavigationHostGate.ReplacementRequired or LiveNavigationHostGate.Faulted)
                         {
                             return;
                         }
@@ -749,13 +749,13 @@ public sealed class LiveNavigationController : IAsyncDisposable
         var providerName = development?.DisplayName ?? DefaultProviderName;
         var status = developmentState.Phase switch
         {
-            SimulatorReadPhase.Fresh => "FSUIPC7 — CONNECTED · DATA FRESH",
-            SimulatorReadPhase.Stale => "FSUIPC7 — CONNECTED · DATA STALE",
+            SimulatorReadPhase.ConnectedFresh => "FSUIPC7 — CONNECTED · DATA FRESH",
+            SimulatorReadPhase.ConnectedStale => "FSUIPC7 — CONNECTED · DATA STALE",
             SimulatorReadPhase.Connecting => providerName + " — CONNECTING",
-            SimulatorReadPhase.Waiting when development is not null =>
+            SimulatorReadPhase.ConnectedAwaitingSample when development is not null =>
                 providerName + " — CONNECTED · NAVIGATION UNQUALIFIED",
-            SimulatorReadPhase.Waiting => "FSUIPC7 — CONNECTED · WAITING FOR DATA",
-            _ => developmentState.DisconnectReason == SimulatorDisconnectReason.Error
+            SimulatorReadPhase.ConnectedAwaitingSample => "FSUIPC7 — CONNECTED · WAITING FOR DATA",
+            _ => developmentState.DisconnectReason == SimulatorDisconnectReason.DependencyUnavailable
                 ? providerName + " — UNAVAILABLE"
                 : developmentState.DisconnectReason == SimulatorDisconnectReason.Stopped
                 ? providerName + " — UNAVAILABLE · TELEMETRY STOPPED"
@@ -763,19 +763,19 @@ public sealed class LiveNavigationController : IAsyncDisposable
                 ? providerName + " — CONNECTION REQUESTED"
                 : providerName + " — DISCONNECTED · RETRYING"
         };
-        var hasFailure = developmentState.DisconnectReason is SimulatorDisconnectReason.Stopped or SimulatorDisconnectReason.Error;
+        var hasFailure = developmentState.DisconnectReason is SimulatorDisconnectReason.Stopped or SimulatorDisconnectReason.DependencyUnavailable;
         var presentation = developmentState.Phase switch
         {
             SimulatorReadPhase.Connecting => TelemetryPresentationState.Connecting,
-            SimulatorReadPhase.Waiting => TelemetryPresentationState.Waiting,
-            SimulatorReadPhase.Fresh => TelemetryPresentationState.Fresh,
-            SimulatorReadPhase.Stale => TelemetryPresentationState.Stale,
+            SimulatorReadPhase.ConnectedAwaitingSample => TelemetryPresentationState.Waiting,
+            SimulatorReadPhase.ConnectedFresh => TelemetryPresentationState.Fresh,
+            SimulatorReadPhase.ConnectedStale => TelemetryPresentationState.Stale,
             _ when hasFailure => TelemetryPresentationState.Unavailable,
             _ => developmentState.DisconnectReason == SimulatorDisconnectReason.None
                 ? TelemetryPresentationState.Requested
                 : TelemetryPresentationState.Retrying
         };
-        if (navigation?.Gate is LiveNavigationHostGate.Replaced or LiveNavigationHostGate.Faulted)
+        if (navigation?.Gate is LiveNavigationHostGate.ReplacementRequired or LiveNavigationHostGate.Faulted)
             return Unqualified("FSUIPC7 — LIVE NAVIGATION UNAVAILABLE", false, true, presentation) with
             {
                 HostGate = navigation.Gate,
@@ -785,18 +785,18 @@ public sealed class LiveNavigationController : IAsyncDisposable
         {
             error = failure switch
             {
-                Fsuipc7Failure.SimulatorNotConnected =>
+                Fsuipc7Failure.ConnectionUnavailable =>
                     "Start MSFS 2024 and check that FSUIPC7 is installed, running and connected. NavCue will retry local IPC.",
-                Fsuipc7Failure.PackageValidationFailed =>
+                Fsuipc7Failure.DependencyUnavailable =>
                     "The packaged FSUIPC7 worker or client files are missing, altered or unavailable. Restore the complete NavCue package, then choose Connect.",
-                Fsuipc7Failure.InteropFailed =>
+                Fsuipc7Failure.WorkerFailure =>
                     "The FSUIPC7 worker or read failed. Check the FSUIPC7 connection. If retrying persists, choose Disconnect and then Connect.",
-                Fsuipc7Failure.ProcessExitNotConfirmed =>
+                Fsuipc7Failure.CleanupUnconfirmed =>
                     "FSUIPC7 worker exit is not confirmed. Choose Disconnect to retry cleanup before connecting again.",
                 _ => error
             };
         }
-        if (developmentStatus?.Failure == Fsuipc7Failure.ProcessExitNotConfirmed)
+        if (developmentStatus?.Failure == Fsuipc7Failure.CleanupUnconfirmed)
             return Unqualified(providerName + " — UNAVAILABLE · CLEANUP NOT CONFIRMED", false, true,
                 TelemetryPresentationState.Unavailable);
         // Navigation is qualified only when the host has processed this exact telemetry state.
@@ -807,21 +807,21 @@ public sealed class LiveNavigationController : IAsyncDisposable
         // Advisories are shown only while waiting for data, only for samples still current and
         // received after the cutover, and, with a plan loaded, only when the host is ready and
         // synchronized.
-        if (developmentState.Phase == SimulatorReadPhase.Waiting
+        if (developmentState.Phase == SimulatorReadPhase.ConnectedAwaitingSample
             && developmentStatus?.Advisory is { } candidateAdvisory
             && development!.IsAdvisoryCurrent(candidateAdvisory)
             && !closing
             && advisoryAfter is { } after
             && candidateAdvisory.ReceiptTimestamp > after
             && (plan is null
-                || authority && synchronized && navigation!.Gate == LiveNavigationHostGate.Ready))
+                || authority && synchronized && navigation!.Gate == LiveNavigationHostGate.CompatibilityInhibited))
         {
             advisory = candidateAdvisory;
             presentation = TelemetryPresentationState.Advisory;
             status = "FSUIPC7 ADVISORY — SOURCE AGE UNKNOWN";
         }
-        var qualified = developmentState.Phase == SimulatorReadPhase.Fresh && synchronized;
-        if (developmentState.Phase == SimulatorReadPhase.Fresh && !synchronized)
+        var qualified = developmentState.Phase == SimulatorReadPhase.ConnectedFresh && synchronized;
+        if (developmentState.Phase == SimulatorReadPhase.ConnectedFresh && !synchronized)
             status = "FSUIPC7 — CONNECTED · SYNCHRONIZING NAVIGATION";
         var canSelectionChange = authority && mode == Mode.Active && !closing && !selectionBlocked;
         var result = new LiveNavigationDisplayState(
@@ -838,13 +838,13 @@ public sealed class LiveNavigationController : IAsyncDisposable
             Plan = plan,
             SelectedLegIndex = index,
             TelemetryPresentation = presentation,
-            AdvisorySample = advisory
+            AdvisorySample = advisory,
+            IsSynchronizing = developmentState.Phase == SimulatorReadPhase.ConnectedFresh && !synchronized,
+            SelectedLegActivation = authority ? navigation!.Passage.Activation : null,
+            // For example, with 5 legs last is 4, so Next is enabled for indices 0 to 3.
+            CanSelectNextLeg = canSelectionChange && index is { } next && plan!.Legs.Count - 1 is var last && next < last,
+            CanSelectPreviousLeg = canSelectionChange && index is > 0
         };
-        result.IsSynchronizing = developmentState.Phase == SimulatorReadPhase.Fresh && !synchronized;
-        result.SelectedLegActivation = authority ? navigation!.Passage.Activation : null;
-        // For example, with 5 legs last is 4, so Next is enabled for indices 0 to 3.
-        result.CanSelectNextLeg = canSelectionChange && index is { } next && plan!.Legs.Count - 1 is var last && next < last;
-        result.CanSelectPreviousLeg = canSelectionChange && index is > 0;
         return result;
 
         LiveNavigationDisplayState Unqualified(

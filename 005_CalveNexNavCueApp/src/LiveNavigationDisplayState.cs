@@ -55,13 +55,13 @@ public sealed record LiveNavigationDisplayState(
         get
         {
             // Checks run in order and the first match wins. Unavailable and Disconnecting override
-            // everything, and a Snapshot or Preflight host gate masks every later telemetry state
-            // as Unavailable.
+            // everything, and a Faulted or ReplacementRequired host gate masks every later
+            // telemetry state as Unavailable.
             return TelemetryPresentation switch
             {
                 TelemetryPresentationState.Unavailable => NavigationPresentationState.Unavailable,
                 TelemetryPresentationState.Disconnecting => NavigationPresentationState.Disconnecting,
-                _ when HostGate is LiveNavigationHostGate.Snapshot or LiveNavigationHostGate.Preflight => NavigationPresentationState.Unavailable,
+                _ when HostGate is LiveNavigationHostGate.Faulted or LiveNavigationHostGate.ReplacementRequired => NavigationPresentationState.Unavailable,
                 TelemetryPresentationState.Connecting => NavigationPresentationState.Connecting,
                 TelemetryPresentationState.Waiting => NavigationPresentationState.Waiting,
                 TelemetryPresentationState.Stale => NavigationPresentationState.Stale,
@@ -100,12 +100,12 @@ public sealed record LiveNavigationDisplayState(
     private Fsuipc7Candidate? AdvisoryValues => IsAdvisory ? AdvisorySample?.Reported : null;
 
     /// <summary>
-    /// The advisory route needs the FlightStream host gate, a passage binding, a recorded leg
+    /// The advisory route needs the CompatibilityInhibited host gate, a passage binding, a recorded leg
     /// activation and an in-range selected leg. Without all of them, advisory distance and next
     /// course stay blank.
     /// </summary>
     private bool HasAdvisoryRoute => IsAdvisory
-        && HostGate == LiveNavigationHostGate.FlightStream
+        && HostGate == LiveNavigationHostGate.CompatibilityInhibited
         && Binding is not null
         && SelectedLegActivation.HasValue
         && Plan is { } advisoryPlan

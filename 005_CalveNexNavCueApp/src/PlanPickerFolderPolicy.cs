@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace CalveNex.NavCue.App;
 
 /// <summary>Chooses and caches plan-picker directories.</summary>
@@ -15,7 +17,7 @@ public sealed class PlanPickerFolderPolicy
     {
         _specialFolder = specialFolder ?? Environment.GetFolderPath;
         _hasTopLevelPln = hasTopLevelPln ??
-            (path => Directory.EnumerateFiles(path, "*.pln", SearchOption.TopDirectoryOnly).Any());
+            ((string path) => Directory.EnumerateFiles(path, "*.pln", SearchOption.TopDirectoryOnly).Any());
         _isAccessible = isAccessible ?? IsDirectoryAccessible;
     }
 
