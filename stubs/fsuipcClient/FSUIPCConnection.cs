@@ -7,8 +7,7 @@ namespace FSUIPC;
 
 public enum OffsetAction
 {
-    Read,
-    Write
+    Read
 }
 
 public static class FSUIPCConnection
