@@ -72,8 +72,8 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
     {
         if (_released) return;
         if (_startup is null) { Release("not started"); return; }
-        // A polite Close is tried only while the helper is still usable; I/O, timeout or state
-        // errors fall through to forced termination.
+        // A polite Close is tried only while the helper is still usable; I/O, timeout, state or
+        // unavailable errors fall through to forced termination.
         if (!_retired && !child.HasExited)
         {
             long started = Stopwatch.GetTimestamp();
@@ -86,7 +86,7 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
                 Release("graceful close and confirmed exit");
                 return;
             }
-            catch (Exception exception) when (exception is IOException or TimeoutException or InvalidOperationException) { }
+            catch (Exception exception) when (exception is IOException or TimeoutException or InvalidOperationException or NotSupportedException) { }
         }
         _retired = true;
         long retirement = Stopwatch.GetTimestamp();

@@ -35,6 +35,7 @@ public sealed class LiveNavigationController : IAsyncDisposable
     private Mode _mode;
     private string? _error;
     private long _intent;
+    private long _connectIntent;
     private long _generation;
     private bool _shutdownRequested;
     private bool _refreshPending;
@@ -142,7 +143,8 @@ public sealed class LiveNavigationController : IAsyncDisposable
         lock (_sync)
         {
             ObjectDisposedException.ThrowIf(_shutdownRequested, this);
-            if (!_connectTask.IsCompleted)
+            // A queued connect is reused only while no later disconnect or connect has cancelled it.
+            if (!_connectTask.IsCompleted && _connectIntent == _intent)
                 return _connectTask;
             // Mode is read under the lock while current came from State before the lock. This gate
             // uses the live mode, so a cleanup failure recorded in between still blocks
@@ -154,7 +156,7 @@ public sealed class LiveNavigationController : IAsyncDisposable
             // Bumping _intent cancels any earlier queued connect or disconnect. Those re-check
             // their captured intent after each await and stop writing mode or error once it
             // differs.
-            intent = ++_intent;
+            intent = _connectIntent = ++_intent;
             _generation++;
             _error = null;
             // With an existing connection the first step is cleanup, so DISCONNECTING is shown

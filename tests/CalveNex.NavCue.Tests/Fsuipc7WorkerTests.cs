@@ -35,8 +35,12 @@ public class Fsuipc7WorkerTests
     {
         var refused = new Fsuipc7WorkerTransport(new InMemoryWorker(_ => (WorkerResult.Failed, [])), Short);
         await Assert.ThrowsAsync<Fsuipc7OpenException>(() => refused.OpenAsync(CancellationToken.None));
-        var unavailable = new Fsuipc7WorkerTransport(new InMemoryWorker(_ => (WorkerResult.Unavailable, [])), Short);
+        var missing = new InMemoryWorker(_ => (WorkerResult.Unavailable, []));
+        var unavailable = new Fsuipc7WorkerTransport(missing, Short);
         await Assert.ThrowsAsync<NotSupportedException>(() => unavailable.OpenAsync(CancellationToken.None));
+        // A Close answered Unavailable still ends in a confirmed exit and a released helper.
+        await unavailable.CloseAsync();
+        Assert.True(missing.Disposed);
         // A transport is single-use, even after a failed open.
         await Assert.ThrowsAsync<InvalidOperationException>(() => refused.OpenAsync(CancellationToken.None));
     }
