@@ -354,19 +354,19 @@ public sealed class WaypointPassageDetector
                     current, out double gateDistance)
             && AtMost(gateDistance,
                 WaypointPassageProfile.CorridorNauticalMiles));
-        PassagePath? path2 = null;
+        PassagePath? departurePath = null;
         if (crossed && incomingCorridor
             && AtLeast(incomingTrack,
                 WaypointPassageProfile.GateMarginNauticalMiles)
             && Aligned(incomingMovement))
-            path2 = PassagePath.IncomingGate;
+            departurePath = PassagePath.IncomingGate;
         else if (exclusiveOutgoing && exclusiveOutgoingCorridor
             && AtLeast(Math.Abs(incomingProjection.CrossTrackNauticalMiles),
                 WaypointPassageProfile.OutgoingExclusivityNauticalMiles)
             && AtLeast(outgoingProjection!.Value.AlongTrackNauticalMiles,
                 WaypointPassageProfile.GateMarginNauticalMiles)
             && Aligned(outgoingMovement))
-            path2 = PassagePath.ExclusiveOutgoing;
+            departurePath = PassagePath.ExclusiveOutgoing;
         // Either path only counts while the aircraft is at least 0.02 nm farther than its closest
         // encounter and not closing on the waypoint since the previous sample.
         if (!(AtLeast(incomingProjection.DistanceToTargetNauticalMiles
@@ -375,17 +375,17 @@ public sealed class WaypointPassageDetector
             && previousPoint is not null
             && AtLeast(incomingProjection.DistanceToTargetNauticalMiles,
                 previousPoint.Incoming.DistanceToTargetNauticalMiles)))
-            path2 = null;
+            departurePath = null;
 
         // Departure timing restarts whenever the qualifying path changes, and is cleared when no
         // path qualifies.
-        var departure = path2 is null ? null
-            : state.DeparturePath != path2 ? currentPoint
+        var departure = departurePath is null ? null
+            : state.DeparturePath != departurePath ? currentPoint
                 : state.DepartureStart ?? currentPoint;
         WaypointPassageProposal? proposal = null;
         // A proposal needs at least 1 s and 0.05 nm of progress along the chosen path since
         // departure started.
-        if (departure is not null && path2 is { } requestedPath
+        if (departure is not null && departurePath is { } requestedPath
             && observation.SimulatorTimeSeconds
                 - departure.Observation.SimulatorTimeSeconds
                 >= WaypointPassageProfile.DepartureMinimumSeconds)
@@ -400,7 +400,7 @@ public sealed class WaypointPassageDetector
                 proposal = new WaypointPassageProposal(_planIdentity,
                     state.SelectedLegIndex, state.SelectedLegIndex + 1,
                     state.SelectionEpoch, state.Attempt,
-                    observation.Sequence, observation.ContextEpoch, path2.Value,
+                    observation.Sequence, observation.ContextEpoch, departurePath.Value,
                     state.SelectedLegIndex == _plan.Legs.Count - 1, encounterDistance.Value,
                     incomingTrack,
                     outgoingProjection?.AlongTrackNauticalMiles);
@@ -410,14 +410,14 @@ public sealed class WaypointPassageDetector
             state.SelectedLegIndex, state.SelectionEpoch, state.Attempt,
             proposal is null ? phase : PassagePhase.Proposed,
             proposal is not null ? PassageDiagnostic.ProposalReady
-                : path2 is not null ? PassageDiagnostic.ConfirmingDeparture
+                : departurePath is not null ? PassageDiagnostic.ConfirmingDeparture
                     : exclusiveOutgoingCorridor && incomingCorridor
                         ? PassageDiagnostic.OutgoingAmbiguous
                         : PassageDiagnostic.AwaitingDeparture,
             proposal is null ? Array.AsReadOnly(retained)
                 : Array.Empty<PassageEvidenceSample>(),
             currentPoint, encounterDistance,
-            encounterTime, crossed, departure, path2, proposal, approachStartTime,
+            encounterTime, crossed, departure, departurePath, proposal, approachStartTime,
             next, path, peak), proposal);
     }
 
