@@ -9,8 +9,8 @@ namespace CalveNex.NavCue.Fsuipc7;
 /// </summary>
 internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
 {
-    private IFsuipc7WorkerProcess child;
-    private WorkerDeadlines deadlines;
+    private readonly IFsuipc7WorkerProcess _child;
+    private readonly WorkerDeadlines _deadlines;
     private Task? _startup;
     private Task? _termination;
     private bool _opened;
@@ -19,8 +19,8 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
 
     public Fsuipc7WorkerTransport(IFsuipc7WorkerProcess child, WorkerDeadlines deadlines)
     {
-        this.child = child;
-        this.deadlines = deadlines;
+        _child = child;
+        _deadlines = deadlines;
     }
 
     public async Task OpenAsync(CancellationToken cancellationToken)
@@ -31,11 +31,11 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
             throw new InvalidOperationException("Worker attempt already used.");
         cancellationToken.ThrowIfCancellationRequested();
         long started = Stopwatch.GetTimestamp();
-        _startup = Task.Run(child.StartAndAssign);
+        _startup = Task.Run(_child.StartAndAssign);
         TimeSpan startupBudget;
         // Startup and the open exchange share one Open budget; the exchange only gets what startup
         // left over.
-        try { await _startup.WaitAsync(Remaining(deadlines.Open, started), cancellationToken).ConfigureAwait(false); startupBudget = Remaining(deadlines.Open, started); }
+        try { await _startup.WaitAsync(Remaining(_deadlines.Open, started), cancellationToken).ConfigureAwait(false); startupBudget = Remaining(_deadlines.Open, started); }
         catch { _retired = true; throw; }
         var open = await ExchangeAsync(WorkerOperation.Open, startupBudget, cancellationToken).ConfigureAwait(false);
         // A Failed open reply raises its own exception so callers can tell a refused connection
@@ -53,7 +53,7 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
         // The helper returns one packed payload, so only the decoder's exact offset list can be
         // sliced correctly.
         if (!offsets.SequenceEqual(Fsuipc7Decoder.Offsets)) throw new ArgumentException("Unexpected FSUIPC7 offsets.", nameof(offsets));
-        var response = await ExchangeAsync(WorkerOperation.Read, deadlines.Read, cancellationToken)
+        var response = await ExchangeAsync(WorkerOperation.Read, _deadlines.Read, cancellationToken)
             .ConfigureAwait(false);
         EnsureSuccess(response.Result);
         var result = new Dictionary<ushort, byte[]>(offsets.Count);
@@ -74,15 +74,15 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
         if (_startup is null) { Release("not started"); return; }
         // A polite Close is tried only while the helper is still usable; I/O, timeout, state or
         // unavailable errors fall through to forced termination.
-        if (!_retired && !child.HasExited)
+        if (!_retired && !_child.HasExited)
         {
             long started = Stopwatch.GetTimestamp();
             try
             {
                 var response = await ExchangeAsync(
-                    WorkerOperation.Close, deadlines.Close, CancellationToken.None).ConfigureAwait(false);
+                    WorkerOperation.Close, _deadlines.Close, CancellationToken.None).ConfigureAwait(false);
                 EnsureSuccess(response.Result);
-                await ConfirmExitAsync(Remaining(deadlines.Close, started)).ConfigureAwait(false);
+                await ConfirmExitAsync(Remaining(_deadlines.Close, started)).ConfigureAwait(false);
                 Release("graceful close and confirmed exit");
                 return;
             }
@@ -92,18 +92,18 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
         long retirement = Stopwatch.GetTimestamp();
         // Startup must finish before terminating, or a process that starts late would outlive the
         // transport.
-        try { await _startup.WaitAsync(deadlines.Reap).ConfigureAwait(false); }
+        try { await _startup.WaitAsync(_deadlines.Reap).ConfigureAwait(false); }
         catch when (_startup.IsFaulted) { }
-        if (!child.HasExited)
+        if (!_child.HasExited)
         {
             // Reuses a termination still in flight rather than starting a second one.
             if (_termination is null || _termination.IsCompleted)
-                _termination = Task.Run(child.Terminate);
-            await _termination.WaitAsync(Remaining(deadlines.Reap, retirement)).ConfigureAwait(false);
+                _termination = Task.Run(_child.Terminate);
+            await _termination.WaitAsync(Remaining(_deadlines.Reap, retirement)).ConfigureAwait(false);
         }
         // Release happens only after exit is confirmed; otherwise the exception leaves the child
         // undisposed.
-        await ConfirmExitAsync(Remaining(deadlines.Reap, retirement)).ConfigureAwait(false);
+        await ConfirmExitAsync(Remaining(_deadlines.Reap, retirement)).ConfigureAwait(false);
         Release("retired with confirmed exit");
     }
 
@@ -121,7 +121,7 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
                 {
                     pendingToken.ThrowIfCancellationRequested();
                     return Fsuipc7WorkerProtocol.ExchangeAsync(
-                        child.Input, child.Output, operation);
+                        _child.Input, _child.Output, operation);
                 },
                 pendingToken);
             // Waiting stops at the deadline, but the exchange itself keeps running until the
@@ -152,15 +152,15 @@ internal sealed class Fsuipc7WorkerTransport : IFsuipc7Transport
         using var cancellation = new CancellationTokenSource();
         try
         {
-            await child.WaitForExitAsync(cancellation.Token).WaitAsync(budget).ConfigureAwait(false);
+            await _child.WaitForExitAsync(cancellation.Token).WaitAsync(budget).ConfigureAwait(false);
         }
         finally { cancellation.Cancel(); }
-        if (!child.HasExited) throw new IOException("FSUIPC7 worker exit is not confirmed.");
+        if (!_child.HasExited) throw new IOException("FSUIPC7 worker exit is not confirmed.");
     }
 
     private void Release(string outcome)
     {
-        child.Dispose();
+        _child.Dispose();
         _released = true;
         Trace.WriteLine("FSUIPC7 worker: " + outcome);
     }
