@@ -46,7 +46,7 @@ public sealed class FlightStripPreferenceStore
                 && scaleProperty.ValueKind == JsonValueKind.Number
                 && scaleProperty.TryGetInt32(out var parsedScale)
                 ? parsedScale
-                : 75;
+                : FlightStripPreferences.Default.ScalePercent;
             // Normalize still runs here, so out-of-range stored values never reach the strip.
             return parsedMode is null
                 ? FlightStripPreferences.Default

@@ -14,7 +14,7 @@ public sealed record FlightStripPreferences(
     public FlightStripPreferences Normalize() =>
         Mode is FlightStripMode.Compact or FlightStripMode.UltraMinimal
             && BackgroundOpacityPercent is >= 20 and <= 100 && BackgroundOpacityPercent % 5 == 0
-                ? this with { ScalePercent = IsValidScale(ScalePercent) ? ScalePercent : 75 }
+                ? this with { ScalePercent = IsValidScale(ScalePercent) ? ScalePercent : Default.ScalePercent }
             : Default;
 
     /// <summary>

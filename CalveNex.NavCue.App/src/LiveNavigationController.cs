@@ -820,7 +820,7 @@ public sealed class LiveNavigationController : IAsyncDisposable
         {
             advisory = candidateAdvisory;
             presentation = TelemetryPresentationState.Advisory;
-            status = "FSUIPC7 ADVISORY — SOURCE AGE UNKNOWN";
+            status = LiveNavigationDisplayState.AdvisoryStatus;
         }
         var qualified = developmentState.Phase == SimulatorReadPhase.ConnectedFresh && synchronized;
         if (developmentState.Phase == SimulatorReadPhase.ConnectedFresh && !synchronized)

@@ -6,7 +6,7 @@ namespace CalveNex.NavCue.Core;
 /// </summary>
 public sealed class SphericalLegGeometry
 {
-    private const double Radius = 3440.065;
+    private const double Radius = NavigationGeometry.EarthRadiusNauticalMiles;
     private const double AntipodalLimitRadians = 1.0000029069218168E-06;
 
     private readonly Vector _origin;

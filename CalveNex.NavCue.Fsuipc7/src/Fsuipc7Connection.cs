@@ -48,7 +48,7 @@ internal static class Fsuipc7Decoder
         // part of 100 with a low part of 0 gives 100 / 0.3048 ≈ 328.08 ft.
         var altitude = (BinaryPrimitives.ReadInt32LittleEndian(altitudeBytes.AsSpan(4)) + BinaryPrimitives.ReadUInt32LittleEndian(altitudeBytes) / TwoTo32) / 0.3048d;
         // The full unsigned range maps onto one turn, so a raw value of 2^31 reads as 180°.
-        var heading = Normalize(BinaryPrimitives.ReadUInt32LittleEndian(batch[Heading]) * (360d / 4_294_967_296d));
+        var heading = Normalize(BinaryPrimitives.ReadUInt32LittleEndian(batch[Heading]) * (360d / TwoTo32));
         var groundSpeedRaw = BinaryPrimitives.ReadInt32LittleEndian(batch[GroundSpeed]);
         // The raw value is a 16.16 fixed-point speed. A raw value of 65,536 gives 3600 / 1852 ≈
         // 1.94 kn.
