@@ -826,7 +826,7 @@ public sealed class LiveNavigationController : IAsyncDisposable
         if (developmentState.Phase == SimulatorReadPhase.ConnectedFresh && !synchronized)
             status = "FSUIPC7 — CONNECTED · SYNCHRONIZING NAVIGATION";
         var canSelectionChange = authority && mode == Mode.Active && !closing && !selectionBlocked;
-        var result = new LiveNavigationDisplayState(
+        return new LiveNavigationDisplayState(
             status,
             hasFailure && !closing,
             true,
@@ -847,7 +847,6 @@ public sealed class LiveNavigationController : IAsyncDisposable
             CanSelectNextLeg = canSelectionChange && index is { } next && plan!.Legs.Count - 1 is var last && next < last,
             CanSelectPreviousLeg = canSelectionChange && index is > 0
         };
-        return result;
 
         LiveNavigationDisplayState Unqualified(
             string unqualifiedStatus,

@@ -159,7 +159,7 @@ public sealed record LiveNavigationDisplayState(
     public string DistanceText => Number(IsNavigationReady ? Guidance?.DistanceToTargetNauticalMiles : AdvisoryDistance, "F2", " NM");
     public string LegText => SelectedLeg is null
         ? "No PLN loaded"
-        : $"Leg {((SelectedLegIndex is int value) ? value + 1 : (int?)null)} · manual selection · automatic passage off";
+        : $"Leg {SelectedLegIndex + 1} · manual selection · automatic passage off";
     public string TargetText => SelectedLeg?.Destination.Identifier ?? "—";
     public string CourseText => Course(SelectedLeg?.InitialTrueCourseDegrees);
     public string NextCourseText => Course(IsNavigationReady

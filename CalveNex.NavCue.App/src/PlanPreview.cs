@@ -51,6 +51,6 @@ public sealed record PreviewLeg(int Number, string OriginIdentifier, string Dest
     /// <summary>
     /// Rounding first lets 359.96 become 360.0, and the modulo then shows it as 000.0.
     /// </summary>
-    public string CourseText => ((Math.Round(TrueCourseDegrees, 1) % 360.0)).ToString("000.0", CultureInfo.CurrentCulture) + "°";
+    public string CourseText => (Math.Round(TrueCourseDegrees, 1) % 360.0).ToString("000.0", CultureInfo.CurrentCulture) + "°";
     public string DistanceText => DistanceNauticalMiles.ToString("F2", CultureInfo.CurrentCulture) + " NM";
 }

@@ -67,8 +67,7 @@ public sealed class LiveNavigationHost : IAsyncDisposable {
                 if (start == OrderedHostStart.Active) ActivateOrdered();
             }
             catch {
-                var registration = _subscription;
-                if (registration is not null) boundary.RetireUnderGate(registration);
+                if (_subscription is not null) boundary.RetireUnderGate(_subscription);
                 _session.Dispose();
                 throw;
             }

@@ -120,13 +120,12 @@ public sealed class PassageSession : IDisposable
 			var committed = Copy(_state, result, activation, revision, complete, _state.Observation,
 				_state.MetadataAndDeliveryTrustworthy, guidance, next,
 				coordination, new ReadOnlyDictionary<PassageCommitIdentity, PassageCommitReceipt>(receipts));
-			// The second receipt is filled only on a fresh commit; replays and acknowledgements
-			// pass null there.
-			var committedResult = new PassageCommitResult(PassageDisposition.Committed, receipt, receipt);
 			// State is assigned only after every checked step has succeeded, so an overflow leaves
 			// the session unchanged.
 			_state = committed;
-			return committedResult;
+			// The second receipt is filled only on a fresh commit; replays and acknowledgements
+			// pass null there.
+			return new PassageCommitResult(PassageDisposition.Committed, receipt, receipt);
 		}
 	}
 
@@ -233,11 +232,9 @@ public sealed class PassageSession : IDisposable
 			if (identity is null || identity.Binding != _state.Binding ||
 				!_state.Receipts.TryGetValue(identity, out var exact) || exact != receipt)
 				return Rejected();
-			var updated = WithCoordination(
+			_state = WithCoordination(
 				_state, PassageCoordinator.Acknowledge(_state.Coordination, exact));
-			var committed = new PassageCommitResult(PassageDisposition.Committed, exact, null);
-			_state = updated;
-			return committed;
+			return new PassageCommitResult(PassageDisposition.Committed, exact, null);
 		}
 	}
 
@@ -254,11 +251,9 @@ public sealed class PassageSession : IDisposable
 			if (_state.Receipts.TryGetValue(request.Identity, out var receipt))
 			{
 				if (receipt.Request.Transition != request.Transition) return Rejected();
-				var updated = WithCoordination(
+				_state = WithCoordination(
 					_state, PassageCoordinator.Acknowledge(_state.Coordination, receipt));
-				var committed = new PassageCommitResult(PassageDisposition.Committed, receipt, null);
-				_state = updated;
-				return committed;
+				return new PassageCommitResult(PassageDisposition.Committed, receipt, null);
 			}
 			// Without an intact authoritative record the session stays in ReconciliationRequired
 			// and may be retried.

@@ -86,9 +86,8 @@ internal static class ReadOnlyClient
         public void Open()
         {
             FSUIPC.FSUIPCConnection.Open();
-            foreach (var offset in Fsuipc7Decoder.Offsets)
+            foreach (var (address, width) in Fsuipc7Decoder.Offsets)
             {
-                var (address, width) = offset;
                 _offsets.Add(new FSUIPC.Offset<byte[]>(_group, address, width, false));
             }
         }
